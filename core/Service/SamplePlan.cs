@@ -1,0 +1,9 @@
+namespace Lorvolin.LuminousPlanner.Service
+{
+    /// <summary>
+    /// サンプルプラン
+    /// </summary>
+    public class SamplePlan : PublicIndexItem
+    {
+    }
+}
