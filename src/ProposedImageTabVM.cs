@@ -1403,7 +1403,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             //無い場合はNoImage画像を入れる
             if (file == null)
             {
-                file = "pack://application:,,,/FendeTia;component/Resources/DpNoImage1.png";
+                file = "pack://application:,,,/WebDAVUtil;component/Resources/DpNoImage1.png";
             }
             BitmapImage bmpImg = new BitmapImage();
             bmpImg.BeginInit();

@@ -595,7 +595,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                                                    // Process.Start opens the path with the program
                                                    // associated with its file type. The path is the
                                                    // last PDF that was loaded for a preview.
-                                                   Process.Start(SelectedPDFFile);
+                                                   Process.Start(new ProcessStartInfo(SelectedPDFFile) { UseShellExecute = true });
                                                    Logger.GetLogger().Info("サンプルプラン：PDF表示コマンド実行終了");
                                                }
                                            },
@@ -1458,7 +1458,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 {
                     response.BeginInit();
                     response.CacheOption = BitmapCacheOption.OnLoad;
-                    response.UriSource = new Uri("pack://application:,,,/PanaLP;component/Resources/DpNoImage1.png");
+                    response.UriSource = new Uri("pack://application:,,,/WebDAVUtil;component/Resources/DpNoImage1.png");
                     response.EndInit();
                     response.Freeze();
                 }
@@ -1485,7 +1485,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             string path = await vacloud.GetAsync(url, false);
             if (path == null)
             {
-                path = "pack://application:,,,/PanaLP;component/Resources/DpNoImage1.png";
+                path = "pack://application:,,,/WebDAVUtil;component/Resources/DpNoImage1.png";
             }
 
             var response = new BitmapImage();
@@ -1500,7 +1500,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 {
                     response.BeginInit();
                     response.CacheOption = BitmapCacheOption.OnLoad;
-                    response.UriSource = new Uri("pack://application:,,,/PanaLP;component/Resources/DpNoImage1.png");
+                    response.UriSource = new Uri("pack://application:,,,/WebDAVUtil;component/Resources/DpNoImage1.png");
                     response.EndInit();
                     response.Freeze();
                 }
@@ -1571,7 +1571,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             }
             else
             {
-                return new BitmapImage(new Uri("pack://application:,,,/PanaLP;component/Resources/DpNoImage1.png"));
+                return new BitmapImage(new Uri("pack://application:,,,/WebDAVUtil;component/Resources/DpNoImage1.png"));
             }
         }
 

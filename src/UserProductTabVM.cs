@@ -15,21 +15,10 @@ using System.Windows.Media.Imaging;
 using Lorvolin.LuminousPlanner.Common;
 using Lorvolin.LuminousPlanner.Common.Service;
 using Lorvolin.LuminousPlanner.Controls;
-using Lorvolin.LuminousPlanner.Controls.Command;
 using Lorvolin.LuminousPlanner.Controls.Helpers;
 using Lorvolin.LuminousPlanner.Properties;
 using Lorvolin.LuminousPlanner.Service;
-using Lorvolin.LuminousPlanner.ViewModels;
 using Lorvolin.LuminousPlanner.ViewModels.Common;
-using Lorvolin.LuminousPlanner.ViewModels.Common.Dialog;
-using Lorvolin.LuminousPlanner.ViewModels.Common.FileWork;
-using Lorvolin.LuminousPlanner.ViewModels.Common.ViewCommon;
-using Lorvolin.LuminousPlanner.ViewModels.Controls.ThumbView;
-using Lorvolin.LuminousPlanner.ViewModels.Controls.Visual;
-using Lorvolin.LuminousPlanner.ViewModels.Controls.Visual.Thumb;
-using Lorvolin.LuminousPlanner.ViewModels.Parts;
-using Lorvolin.LuminousPlanner.ViewModels.PlanDataConnect;
-using Lorvolin.LuminousPlanner.ViewModels.PlanDataConnect.Deltas;
 using Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers;
 
 namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
@@ -1410,7 +1399,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 			if (imageurl == null)
 			{
 				// When the server returns nothing, a bundled placeholder image is shown instead.
-				imageurl = "pack://application:,,,/PanaLP;component/Resources/DpNoImage1.png";
+				imageurl = "pack://application:,,,/WebDAVUtil;component/Resources/DpNoImage1.png";
 			}
 			var b = new BitmapImage();
 			b.BeginInit();
