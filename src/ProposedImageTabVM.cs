@@ -801,12 +801,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (ReflectEditTreeItems())
                 {
                     // 最新のインデックスファイルをバックアップし 自身のマシン上のインデックスファイルをアップロードして置き換える
-                    result = await UpdateIndexFile(DispProposedTreeList.First());
+                    result = await UpdateIndexFile(ProposedTreeList.First());
 
                     if (result)
                     {
                         // 画像ファイルをアップロードする
-                        result = await UploadImageFile(DispProposedTreeList.First());
+                        result = await UploadImageFile(ProposedTreeList.First());
                     }
 
                     // 失敗時は結果メッセージを表示しない

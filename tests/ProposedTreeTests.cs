@@ -83,6 +83,9 @@ namespace WebDAVUtil.Tests
             image.ProposedImage.OpenDate = new DateTime(2026, 4, 1);
             Assert.True(image.IsEdited);
 
+            // 一括変更はチェックと日付が揃って編集になる
+            inside.IsBatchChangeExpirationDate = true;
+            Assert.False(inside.IsEdited);
             inside.BatchChangeExpirationDate = new DateTime(2027, 3, 31);
             Assert.True(inside.IsEdited);
 

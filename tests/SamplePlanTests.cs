@@ -27,7 +27,7 @@ namespace WebDAVUtil.Tests
 
             Assert.Equal("/お客様/", plan.DispFolder);
             Assert.Equal("/お客様/", plan.SamplePlan.OutFolder);
-            Assert.Null(plan.SamplePlan.InFolder);
+            Assert.Empty(plan.SamplePlan.InFolder);
             Assert.Equal("2000", plan.SamplePlan.EntryDepart);
         }
 

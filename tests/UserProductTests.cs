@@ -21,6 +21,8 @@ namespace WebDAVUtil.Tests
                 DpUserInfo user = new DpUserInfo("1000", true);
                 Assert.Equal("化粧台ユニット", await new MIDEA_Access().SearchItem_Util(user, "KX-1001"));
                 Assert.Null(await new MIDEA_Access().SearchItem_Util(user, "KX-9999"));
+                // フォルダの行（品番なし）は商品マスタに無い
+                Assert.Null(await new MIDEA_Access().SearchItem_Util(user, ""));
             }
             Directory.Delete(folder, true);
         }

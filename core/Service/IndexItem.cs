@@ -4,18 +4,18 @@ namespace Lorvolin.LuminousPlanner.Service
 {
     /// <summary>
     /// インデックスファイルの1行（データまたはフォルダの情報）
-    /// IDが空の行はフォルダの情報を表す
+    /// IDが空の行はフォルダの情報を表す。文字列の項目は読み込んだ行と同じく空文字で始まる
     /// </summary>
     public abstract class IndexItem
     {
         /// <summary> ID </summary>
-        public string Id { get; set; }
+        public string Id { get; set; } = string.Empty;
 
         /// <summary> ファイル名 </summary>
-        public string FileName { get; set; }
+        public string FileName { get; set; } = string.Empty;
 
         /// <summary> サーバー上のパス（フォルダのルートからの相対パス） </summary>
-        public string ServerPath { get; set; }
+        public string ServerPath { get; set; } = string.Empty;
 
         /// <summary> 公開期間開始日 </summary>
         public DateTime OpenDate { get; set; }
@@ -24,13 +24,13 @@ namespace Lorvolin.LuminousPlanner.Service
         public DateTime? ExpirationDate { get; set; }
 
         /// <summary> 登録部門 </summary>
-        public string EntryDepart { get; set; }
+        public string EntryDepart { get; set; } = string.Empty;
 
         /// <summary> 登録日 </summary>
         public DateTime EntryDate { get; set; }
 
         /// <summary> 更新部門 </summary>
-        public string UpdateDepart { get; set; }
+        public string UpdateDepart { get; set; } = string.Empty;
 
         /// <summary> 更新日 </summary>
         public DateTime UpDate { get; set; }
@@ -61,10 +61,10 @@ namespace Lorvolin.LuminousPlanner.Service
     public abstract class PublicIndexItem : IndexItem
     {
         /// <summary> 社内向けフォルダ </summary>
-        public string InFolder { get; set; }
+        public string InFolder { get; set; } = string.Empty;
 
         /// <summary> お客様向けフォルダ </summary>
-        public string OutFolder { get; set; }
+        public string OutFolder { get; set; } = string.Empty;
 
         /// <summary> 公開 </summary>
         public bool IsPublic { get; set; }

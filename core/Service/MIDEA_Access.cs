@@ -19,7 +19,13 @@ namespace Lorvolin.LuminousPlanner.Service
         /// </summary>
         public async Task<string> SearchItem_Util(DpUserInfo userInfo, string hinban)
         {
-            Uri uri = new Uri(new Uri(DpSettings.Instance.MideaAddress), Uri.EscapeDataString(hinban));
+            // 品番の無い商品は登録されていない
+            if (string.IsNullOrWhiteSpace(hinban))
+            {
+                return null;
+            }
+
+            Uri uri = new Uri(new Uri(DpSettings.Instance.MideaAddress.TrimEnd('/') + "/"), Uri.EscapeDataString(hinban));
             using (HttpResponseMessage response = await _client.GetAsync(uri))
             {
                 if (response.StatusCode == HttpStatusCode.NotFound)

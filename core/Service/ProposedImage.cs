@@ -6,6 +6,6 @@ namespace Lorvolin.LuminousPlanner.Service
     public class ProposedImage : PublicIndexItem
     {
         /// <summary> 公開フラグ（値がある素材は検索の対象外） </summary>
-        public string OpenFlg { get; set; }
+        public string OpenFlg { get; set; } = string.Empty;
     }
 }

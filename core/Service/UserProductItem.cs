@@ -11,12 +11,12 @@ namespace Lorvolin.LuminousPlanner.Common.Service
         public string Hinban { get; set; } = string.Empty;
 
         /// <summary> 品名 </summary>
-        public string Hinmei { get; set; }
+        public string Hinmei { get; set; } = string.Empty;
 
         /// <summary> 価格（負の値は未入力） </summary>
         public decimal Price { get; set; } = -1;
 
         /// <summary> フォルダ </summary>
-        public string Folder { get; set; }
+        public string Folder { get; set; } = string.Empty;
     }
 }

@@ -76,7 +76,7 @@ namespace Lorvolin.LuminousPlanner.Service
                     return true;
                 }
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 Logger.GetLogger().Error(string.Format("VA Cloudからの取得に失敗しました({0})", uri), ex);
                 return false;

@@ -75,7 +75,7 @@ namespace Lorvolin.LuminousPlanner.Service
                     return response.IsSuccessStatusCode;
                 }
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 Logger.GetLogger().Error(string.Format("VA Cloudの操作に失敗しました({0} {1})", request.Method, request.RequestUri), ex);
                 return false;

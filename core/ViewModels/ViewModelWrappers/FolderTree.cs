@@ -318,19 +318,25 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         {
             return new TModel()
             {
-                Id = id,
+                Id = id ?? string.Empty,
                 EntryDepart = user.GetNinsiki(),
                 EntryDate = DateTime.Now,
                 UpDate = DateTime.Now,
             };
         }
 
+        /// <summary> 実行する一括変更があるか（チェックされ、日付が入力されている） </summary>
+        protected virtual bool IsBatchChangePending
+        {
+            get { return (IsBatchChangeOpenDate && BatchChangeOpenDate.HasValue) || (IsBatchChangeExpirationDate && BatchChangeExpirationDate.HasValue); }
+        }
+
         /// <summary>
-        /// 一括変更の項目を設定し、変更された場合は編集済みにする
+        /// 一括変更の項目を設定し、実行する一括変更がある場合は編集済みにする
         /// </summary>
         protected void SetBatchProperty<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
-            if (SetProperty(ref field, value, propertyName))
+            if (SetProperty(ref field, value, propertyName) && IsBatchChangePending)
             {
                 IsEdited = true;
             }
@@ -389,6 +395,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         {
             get { return _batchChangeOutFolder; }
             set { SetBatchProperty(ref _batchChangeOutFolder, value); }
+        }
+
+        protected override bool IsBatchChangePending
+        {
+            get { return base.IsBatchChangePending || IsBatchChangeOutFolder; }
         }
 
         public override void Copy(TTree other)

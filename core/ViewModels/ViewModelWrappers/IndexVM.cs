@@ -47,6 +47,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// <summary> 読み込んだインデックスファイルのローカルコピー（インデックスが無い場合はnull） </summary>
         private string _loadedIndexFile;
 
+        /// <summary> 読み込み時にインデックスファイルが存在しなかったか（取得に失敗した場合はfalse） </summary>
+        private bool _isIndexMissing;
+
         /// <summary> このオブジェクトがロックを持っているか </summary>
         private bool _isLocked;
 
@@ -73,10 +76,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// </summary>
         public async Task LoadIndex()
         {
-            _loadedIndexFile = await new VACloudEx().GetAsync(_folderPath + INDEX_FILE, false);
+            VACloudEx vaCloud = new VACloudEx();
+            _loadedIndexFile = await vaCloud.GetAsync(_folderPath + INDEX_FILE, false);
             Items = new List<TItem>();
             if (_loadedIndexFile == null)
             {
+                _isIndexMissing = !await vaCloud.Exists(_folderPath + INDEX_FILE);
                 return;
             }
 
@@ -108,6 +113,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// </summary>
         public async Task<bool> LockIndex()
         {
+            if (_isLocked)
+            {
+                return true;
+            }
+
             VACloudEx vaCloud = new VACloudEx();
             await vaCloud.MkDir(_folderPath);
 
@@ -146,7 +156,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         {
             if (_loadedIndexFile == null)
             {
-                return true;
+                // インデックスが存在するのに取得できなかった場合は、置き換えないよう失敗とする
+                if (!_isIndexMissing)
+                {
+                    Message = Resources.ERROR_MSG_FAILED_BACKUP_INDEX;
+                }
+                return _isIndexMissing;
             }
 
             VACloudEx vaCloud = new VACloudEx();
