@@ -785,6 +785,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (! await _proposedIndex.LockIndex())
                 {
                     MessageBox.Show(_proposedIndex.Message);
+                    MainUtilVM.Instance.IsSaving = false;
                     return false;
                 }
 
@@ -2145,8 +2146,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 return false;
             }
 
-            // The whole item list under the first root replaces the index contents. Items under
-            // other roots are not included.
+            // The item list under the first root replaces the index rows under that root. Rows with
+            // no folder in this tree and rows under other roots are kept.
             _proposedIndex.ReplaceItems(GetTreeImages(topItem).ToList());
 
             // 自分のＰＣ上の提案素材インデックスを管理サーバーにアップロードする

@@ -903,6 +903,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (!await _samplePlanIndex.LockIndex())
                 {
                     MessageBox.Show(_samplePlanIndex.Message);
+                    MainUtilVM.Instance.IsSaving = false;
                     return false;
                 }
 
@@ -2460,8 +2461,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             sw.Stop();
 
             sw.Restart();
-            // The index rows are replaced by every plan and folder row in the edited tree, in
-            // pre-order.
+            // The index rows under the edited tree's root are replaced by every plan and folder row
+            // in it, in pre-order. Rows with no folder in this tree and rows under other roots are kept.
             _samplePlanIndex.ReplaceItems(GetTreeImages(topItem).ToList());
             sw.Stop();
 

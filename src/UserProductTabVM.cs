@@ -816,6 +816,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				if (!await _userProductIndex.LockIndex())
 				{
 					MessageBox.Show(_userProductIndex.Message);
+					MainUtilVM.Instance.IsSaving = false;
 					return false;
 				}
 
@@ -1810,6 +1811,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 					var subFolder = edit.NewTreeItem.UserProductItem.Id.Substring(0, 4) + "/" + edit.NewTreeItem.UserProductItem.Id.Substring(4, 2);
 					var serverFileName = string.Format("{0}-{1}{2}", edit.NewTreeItem.UserProductItem.Id, edit.NewTreeItem.ServerEdaNo, Path.GetExtension(edit.NewTreeItem.UserProductItem.ServerPath));
 					edit.NewTreeItem.UserProductItem.ServerPath = subFolder + "/" + serverFileName;
+					edit.NewTreeItem.UserProductItem.FileName = serverFileName;
 					edit.NewTreeItem.FullPath = edit.TargetParentFullPath + edit.NewTreeItem.UserProductItem.FileName + "/";
 					edit.NewTreeItem.Name = edit.NewTreeItem.UserProductItem.FileName;
 

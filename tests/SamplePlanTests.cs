@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Lorvolin.LuminousPlanner.Common;
 using Lorvolin.LuminousPlanner.Service;
 using Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers;
@@ -6,14 +8,49 @@ using Xunit;
 
 namespace WebDAVUtil.Tests
 {
+    [Collection("VACloud")]
     public class SamplePlanTests
     {
+        public SamplePlanTests(VACloudFixture fixture)
+        {
+            fixture.Clear();
+        }
+
         [Fact]
         public void GetPdfUrl()
         {
             SamplePlanIndexVM index = new SamplePlanIndexVM(new DpUserInfo("1000", true));
             SamplePlanVM plan = new SamplePlanVM(new SamplePlan() { Id = "1234567890", ServerPath = "1234/56/1234567890-2.jpg" });
             Assert.Equal(SamplePlanIndexVM.SAMPLE_PLAN_PATH + "1234/56/1234567890-2.pdf", index.GetPdfUrl(plan));
+        }
+
+        [Fact]
+        public async Task ExternalSaveKeepsTheRowsItsTreeDoesNotShow()
+        {
+            SamplePlanIndexVM setup = new SamplePlanIndexVM(new DpUserInfo("1000", true));
+            await setup.LoadIndex();
+            Assert.True(await setup.LockIndex());
+            setup.ReplaceItems(new[]
+            {
+                new SamplePlan() { Id = "1000000001", InFolder = "/社内/" },
+                new SamplePlan() { Id = "1000000002", InFolder = "/社内/", OutFolder = "/X/", FileName = "a.jpg" },
+                new SamplePlan() { Id = "1000000003", OutFolder = "/X/キッチン/" },
+                new SamplePlan() { Id = "1000000004", OutFolder = "/Y/" },
+            }.Select(o => new SamplePlanVM(o)).ToList());
+            Assert.True(await setup.UploadIndex());
+            Assert.True(await setup.UnlockIndex());
+
+            SamplePlanIndexVM external = new SamplePlanIndexVM(new DpUserInfo("2000", false));
+            await external.LoadIndex();
+            SamplePlanVM changed = external.SamplePlanList.Single(o => o.Id == "1000000002");
+            changed.FileName = "b.jpg";
+            external.ReplaceItems(new[] { changed }.ToList());
+            Assert.True(await external.UploadIndex());
+
+            SamplePlanIndexVM loaded = new SamplePlanIndexVM(new DpUserInfo("1000", true));
+            await loaded.LoadIndex();
+            Assert.Equal(new[] { "1000000001", "1000000002", "1000000004" }, loaded.SamplePlanList.Select(o => o.Id).OrderBy(o => o));
+            Assert.Equal("b.jpg", loaded.SamplePlanList.Single(o => o.Id == "1000000002").FileName);
         }
 
         [Fact]

@@ -41,6 +41,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// <summary> VA Cloud上のフォルダのパス </summary>
         private readonly string _folderPath;
 
+        /// <summary> 保存するツリーが社内向けか </summary>
+        private readonly bool _isSyanai;
+
         /// <summary> データモデルからVMを作成する処理 </summary>
         private readonly Func<TModel, TItem> _createItem;
 
@@ -58,9 +61,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        protected IndexVM(string folderPath, Func<TModel, TItem> createItem)
+        protected IndexVM(string folderPath, bool isSyanai, Func<TModel, TItem> createItem)
         {
             _folderPath = folderPath;
+            _isSyanai = isSyanai;
             _createItem = createItem;
             Items = new List<TItem>();
         }
@@ -178,11 +182,13 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         }
 
         /// <summary>
-        /// データ・フォルダの一覧を置き換える
+        /// 保存するツリーに表示される行を置き換える
+        /// ツリーのフォルダが空の行と、一覧と異なる最上位フォルダの行は残す
         /// </summary>
         public void ReplaceItems(List<TItem> items)
         {
-            Items = items;
+            string topFolder = items.Select(o => GetTopFolder(o)).FirstOrDefault(o => o != null);
+            Items = Items.Where(o => GetTopFolder(o) == null || (topFolder != null && GetTopFolder(o) != topFolder)).Concat(items).ToList();
         }
 
         /// <summary>
@@ -252,6 +258,14 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         public string GetImageUrl(TItem item)
         {
             return _folderPath + item.ServerPath;
+        }
+
+        /// <summary>
+        /// 保存するツリーのフォルダの最上位フォルダ名を返す（フォルダが空の場合はnull）
+        /// </summary>
+        private string GetTopFolder(TItem item)
+        {
+            return (item.GetFolder(_isSyanai) ?? string.Empty).Split('/').FirstOrDefault(o => o != string.Empty);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        public ProposedIndexVM(DpUserInfo userInfo) : base(TEIAN_PATH, o => new ProposedImageVM(o))
+        public ProposedIndexVM(DpUserInfo userInfo) : base(TEIAN_PATH, true, o => new ProposedImageVM(o))
         {
         }
 

@@ -19,7 +19,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        public SamplePlanIndexVM(DpUserInfo userInfo) : base(SAMPLE_PLAN_PATH, o => new SamplePlanVM(o))
+        public SamplePlanIndexVM(DpUserInfo userInfo) : base(SAMPLE_PLAN_PATH, userInfo.IsInternalUser(), o => new SamplePlanVM(o))
         {
         }
 

@@ -18,7 +18,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        public UserProductIndexVM(DpUserInfo userInfo) : base(USER_TOROKU_PATH, o => new UserProductItemVM(o))
+        public UserProductIndexVM(DpUserInfo userInfo) : base(USER_TOROKU_PATH, true, o => new UserProductItemVM(o))
         {
         }
 
