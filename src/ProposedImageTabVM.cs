@@ -785,7 +785,6 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (! await _proposedIndex.LockIndex())
                 {
                     MessageBox.Show(_proposedIndex.Message);
-                    MainUtilVM.Instance.IsSaving = false;
                     return false;
                 }
 
@@ -854,6 +853,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             }
             finally
             {
+                MainUtilVM.Instance.IsSaving = false;
                 await _proposedIndex.UnlockIndex();
             }
         }
@@ -1421,8 +1421,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         private async Task<bool> UploadImageFile(ProposedTree treeItem)
         {
             // For each item with a local file: create each missing folder level, remove any
-            // existing file at the target, then upload. This returns true even if a step fails
-            // without throwing.
+            // existing file at the target, then upload. This returns false when an upload fails.
             VACloudEx vaCloud = new VACloudEx();
 
             var items = GetTreeItems(treeItem).ToList().Where(o => !string.IsNullOrEmpty(o.LocalImageFile)).ToList();
@@ -1455,7 +1454,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 // same ServerPath.
                 string itemPath = ProposedIndexVM.TEIAN + item.ProposedImage.ServerPath;
 
-                await vaCloud.PutAsync(itemPath, localFile);
+                if (!await vaCloud.PutAsync(itemPath, localFile))
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -1783,9 +1785,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     edit.NewTreeItem.FullPath = edit.TargetParentFullPath + edit.NewTreeItem.ProposedImage.FileName + "/";
                     edit.NewTreeItem.Name = edit.NewTreeItem.ProposedImage.FileName;
 
-                    // Other edits and the saved selection still refer to the old ID. They are
-                    // rewritten so the moves and updates below and the selection restore can find
-                    // the new item.
+                    // Other edits, and the saved selection when it is this item, still refer to the
+                    // old ID. They are rewritten so the moves and updates below and the selection
+                    // restore can find the new item.
                     if (newID != oldID)
                     {
                         // 同じ素材に対する他の編集内容と選択状態のIDも置き換える
@@ -1793,7 +1795,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                         {
                             otherEdit.NewTreeItem.ProposedImage.Id = newID;
                         }
-                        _keepSelectTreeItem.ProposedImage.Id = newID;
+                        if (_keepSelectTreeItem.ProposedImage.Id == oldID)
+                        {
+                            _keepSelectTreeItem.ProposedImage.Id = newID;
+                        }
                     }
                 }
 

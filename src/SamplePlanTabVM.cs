@@ -889,8 +889,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         /// <returns></returns>
         public async Task<bool> SaveIndex()
         {
-            // The try/finally makes sure the shared index is unlocked on every exit path,
-            // including the early return after a failed lock.
+            // The try/finally makes sure the shared index is unlocked and IsSaving is cleared on
+            // every exit path, including the early return after a failed lock.
             try
             {
                 bool isSuccess = false;
@@ -903,7 +903,6 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (!await _samplePlanIndex.LockIndex())
                 {
                     MessageBox.Show(_samplePlanIndex.Message);
-                    MainUtilVM.Instance.IsSaving = false;
                     return false;
                 }
 
@@ -971,6 +970,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             }
             finally
             {
+                MainUtilVM.Instance.IsSaving = false;
                 // 念のため Index のアンロックをかける
                 await _samplePlanIndex.UnlockIndex();
             }
@@ -1616,7 +1616,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 // The upload uses the relative root constant, while the existence checks use the
                 // full path constant.
                 var re = SamplePlanIndexVM.SAMPLE_PLAN + item.SamplePlan.ServerPath;
-                await vaCloud.PutAsync(re, localFile);
+                if (!await vaCloud.PutAsync(re, localFile))
+                {
+                    return false;
+                }
 
                 // Dispの画像ファイルにはPDFを登録しているため、割り込んで画像を削除しておく
                 string pdfUrl = url.Replace(Path.GetExtension(url), ".pdf");
@@ -1627,11 +1630,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
                 string local = item.LocalPdfFile;
                 string relative = re.Replace(Path.GetExtension(re), ".pdf");
-                await vaCloud.PutAsync(relative, local);
+                if (!await vaCloud.PutAsync(relative, local))
+                {
+                    return false;
+                }
             }
 
-            // This always returns true, so a failed upload of a single file does not fail the
-            // save.
             return true;
         }
 
@@ -2036,9 +2040,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                         {
                             chain.NewTreeItem.SamplePlan.Id = edit.NewTreeItem.SamplePlan.Id;
                         }
-                        // The saved selection is changed too, so RestoreSelectedState can reselect
-                        // the renumbered plan.
-                        _keepSelectTreeItem.SamplePlan.Id = edit.NewTreeItem.SamplePlan.Id;
+                        // The saved selection is changed too when it is this plan, so
+                        // RestoreSelectedState can reselect the renumbered plan.
+                        if (_keepSelectTreeItem.SamplePlan.Id == oldID)
+                        {
+                            _keepSelectTreeItem.SamplePlan.Id = edit.NewTreeItem.SamplePlan.Id;
+                        }
                     }
                 }
 

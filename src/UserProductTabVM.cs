@@ -816,7 +816,6 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				if (!await _userProductIndex.LockIndex())
 				{
 					MessageBox.Show(_userProductIndex.Message);
-					MainUtilVM.Instance.IsSaving = false;
 					return false;
 				}
 
@@ -912,6 +911,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 			}
 			finally
 			{
+				MainUtilVM.Instance.IsSaving = false;
 				await _userProductIndex.UnlockIndex();
 			}
 		}
@@ -1448,7 +1448,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				}
 
 				var uploadpath = UserProductIndexVM.USER_TOROKU + item.UserProductItem.ServerPath;
-				await vaCloud.PutAsync(uploadpath, localFile);
+				if (!await vaCloud.PutAsync(uploadpath, localFile))
+				{
+					return false;
+				}
 			}
 
 			return true;
@@ -1711,6 +1714,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		/// </summary>
 		private void GetEditTreeItems()
 		{
+			// 保存に失敗して残った前回の追加・更新は記録し直す（名称変更の更新は残す）
+			UserProductEditList.RemoveAll(o => o.Type == UserProductEdit.EditType.Add || (o.Type == UserProductEdit.EditType.Update && o.NewFullPath == null));
+
 			var editList = GetTreeItems(DispUserProductTreeList).Where(o => (o.IsEdited));
 			foreach (var tree in editList)
 			{
@@ -1826,7 +1832,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 						}
 
 						// 更新の場合はTreeItem情報も更新
-						this._keepSelectTreeItem.UserProductItem.Id = edit.NewTreeItem.UserProductItem.Id;
+						if (this._keepSelectTreeItem.UserProductItem.Id == oldID)
+						{
+							this._keepSelectTreeItem.UserProductItem.Id = edit.NewTreeItem.UserProductItem.Id;
+						}
 					}
 
 				}
