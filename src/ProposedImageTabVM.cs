@@ -819,6 +819,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 else
                 {
                     MessageBox.Show(Resources.ERROR_MSG_FAILED_REFLECT_EDITING_CONTENT);
+                    Message = null;
                 }
 
                 // インデックスファイルをアンロック
@@ -1661,7 +1662,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         public void UpdateFolderInfo()
         {
             // 更新されたフォルダが複数存在することは想定していない
-            ProposedTree folderItem = GetTreeItems(DispProposedTreeList).Where(o => o.IsFolder && o.IsEdited).FirstOrDefault();
+            ProposedTree folderItem = GetTreeItems(ProposedTreeList).Where(o => o.IsFolder && o.IsEdited).FirstOrDefault();
 
             if (folderItem == null)
             {

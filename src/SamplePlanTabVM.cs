@@ -939,6 +939,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 else
                 {
                     MessageBox.Show(Resources.ERROR_MSG_FAILED_REFLECT_EDITING_CONTENT);
+                    Message = null;
                 }
 
                 if (!await _samplePlanIndex.UnlockIndex())

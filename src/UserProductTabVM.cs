@@ -2579,7 +2579,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 					UserProductEditList.Remove(delTree);
 				}
 
-				del = UserProductEditList.Where(o => o.Type == UserProductEdit.EditType.Update).ToList();
+				del = UserProductEditList.Where(o => o.Type == UserProductEdit.EditType.Update && o.NewFullPath == null).ToList();
 				foreach (var delTree in del)
 				{
 					UserProductEditList.Remove(delTree);
