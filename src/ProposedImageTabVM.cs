@@ -132,7 +132,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             {
                 _selectedProposedTreeItem = value;
                 OnPropertyChanged(() => SelectedProposedTreeItem);
-                ReflectProporsedImageInfo();
+                ReflectProposedImageInfo();
             }
         }
 
@@ -149,13 +149,13 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         }
 
         /// <summary> 情報登録されている素材が存在しないか </summary>
-        private bool _isNoDateProposedImageList = true;
+        private bool _isNoDataProposedImageList = true;
         public bool IsNoDataProposedImageList
         {
-            get { return _isNoDateProposedImageList; }
+            get { return _isNoDataProposedImageList; }
             set
             {
-                _isNoDateProposedImageList = value;
+                _isNoDataProposedImageList = value;
                 OnPropertyChanged(() => IsNoDataProposedImageList);
             }
         }
@@ -402,7 +402,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             {
                 _isDispInfo = value;
                 OnPropertyChanged(() => IsDispInfo);
-                ReflectProporsedImageInfo();
+                ReflectProposedImageInfo();
             }
         }
 
@@ -848,7 +848,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 {
                     await GetBitmapImageTreeItem(SelectedProposedTreeItem);
                 }
-                ReflectProporsedImageInfo();
+                ReflectProposedImageInfo();
 
                 return isSuccess;
             }
@@ -875,7 +875,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             ProposedEditList = null;
 
             CommandManager.InvalidateRequerySuggested();
-            ReflectProporsedImageInfo();
+            ReflectProposedImageInfo();
 
             Logger.GetLogger().Info("提案素材：キャンセルコマンド終了");
             return true;
@@ -914,7 +914,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             }
             RegistImageFile(ofd.FileName, SelectedProposedTreeItem);
 
-            ReflectProporsedImageInfo();
+            ReflectProposedImageInfo();
             Logger.GetLogger().Info("提案素材：画像登録コマンド終了");
         }
 
@@ -1467,7 +1467,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         /// <summary>
         /// 状態管理用のツリー情報から提案素材情報を表示する（指定の要素をツリーに展開しなおして表示を更新する）
         /// </summary>
-        private async void ReflectProporsedImageInfo()
+        private async void ReflectProposedImageInfo()
         {
             if (MainUtilVM.Instance.IsSaving)
             {
@@ -2515,14 +2515,14 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         /// </summary>
         private void CreateDragPreviewWindow(Visual visual)
         {
-            DestoryDragPreviewWindow();
+            DestroyDragPreviewWindow();
             _dragPreviewWindow = new DragPreviewWindow(visual);
         }
 
         /// <summary>
         /// ドラッグ実行時のインスタンスを破棄する
         /// </summary>
-        private void DestoryDragPreviewWindow()
+        private void DestroyDragPreviewWindow()
         {
             if (_dragPreviewWindow != null)
             {
@@ -2655,7 +2655,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 || e.Action == DragAction.Cancel
                 || e.Action == DragAction.Drop)
             {
-                DestoryDragPreviewWindow();
+                DestroyDragPreviewWindow();
                 _dragSource = null;
                 return;
             }

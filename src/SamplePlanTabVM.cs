@@ -72,7 +72,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         /// This starts as true so the "no data" state shows until a search has actually filled the
         /// photo list.
         /// </summary>
-        private bool _isNoDateSamplePlanList = true;
+        private bool _isNoDataSamplePlanList = true;
 
         /// <summary>
         /// The tree built from the internal folder of each plan. It is the tree that edits are
@@ -109,7 +109,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         /// This is created lazily by its property and reset to null after a save or cancel. A null
         /// value therefore means an empty list, never a missing one.
         /// </summary>
-        private List<SamplePlanEdit> _SamplePlanEditList;
+        private List<SamplePlanEdit> _samplePlanEditList;
 
         #region プロパティ
         /// <summary>
@@ -202,11 +202,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         {
             get
             {
-                return _isNoDateSamplePlanList;
+                return _isNoDataSamplePlanList;
             }
             set
             {
-                _isNoDateSamplePlanList = value;
+                _isNoDataSamplePlanList = value;
                 OnPropertyChanged(() => IsNoDataSamplePlanList);
             }
         }
@@ -520,17 +520,17 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         {
             get
             {
-                if (_SamplePlanEditList == null)
+                if (_samplePlanEditList == null)
                 {
-                    _SamplePlanEditList = new List<SamplePlanEdit>();
+                    _samplePlanEditList = new List<SamplePlanEdit>();
                 }
 
-                return _SamplePlanEditList;
+                return _samplePlanEditList;
             }
 
             set
             {
-                _SamplePlanEditList = value;
+                _samplePlanEditList = value;
             }
         }
         #endregion プロパティ
@@ -1454,7 +1454,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 // Older systems show the placeholder image instead.
                 if (Lorvolin.LuminousPlanner.Common.LpCommonUtil.IsWindows10orLater())
                 {
-                    response = await PdfToImaage(filePath);
+                    response = await PdfToImage(filePath);
                 }
                 else
                 {
@@ -1496,7 +1496,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             {
                 if (Lorvolin.LuminousPlanner.Common.LpCommonUtil.IsWindows10orLater())
                 {
-                    response = await PdfToImaage(path);
+                    response = await PdfToImage(path);
                 }
                 else
                 {
@@ -1524,7 +1524,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         /// </summary>
         /// <param name="file"></param>
         /// <returns></returns>
-        private async Task<BitmapImage> PdfToImaage(string file)
+        private async Task<BitmapImage> PdfToImage(string file)
         {
             StorageFile sFile = null;
             PdfDocument targetPdf = null;
@@ -2102,13 +2102,13 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 {
                     // The target folder is found by its stored full path and name as recorded in
                     // the entry.
-                    var savePleaceItem = currentList.Where(o => o.FullPath == edit.NewFullPath && o.Name == edit.NewName).FirstOrDefault();
+                    var savePlaceItem = currentList.Where(o => o.FullPath == edit.NewFullPath && o.Name == edit.NewName).FirstOrDefault();
 
                     // 移動先の場所に追加 (ソートする)
-                    if (savePleaceItem != null)
+                    if (savePlaceItem != null)
                     {
                         moveItem.Parent.Children.Remove(moveItem);
-                        savePleaceItem.AddChild(moveItem, true, true);
+                        savePlaceItem.AddChild(moveItem, true, true);
                         if (Message == null)
                         {
                             if (edit.IsFolder)
@@ -2206,7 +2206,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             }
 
             string localFileName = string.Format("{0}-{1}{2}", treeItem.SamplePlan.Id, treeItem.LocalEdaNo, Path.GetExtension(sourceFile));
-            string serverFilename = string.Format("{0}-{1}{2}", treeItem.SamplePlan.Id, treeItem.ServerEdaNo, Path.GetExtension(sourceFile));
+            string serverFileName = string.Format("{0}-{1}{2}", treeItem.SamplePlan.Id, treeItem.ServerEdaNo, Path.GetExtension(sourceFile));
             var folderLevel = treeItem.SamplePlan.GetFolderLevel();
             string localDirPath = Path.Combine(MainUtilVM.Instance.DataDirectory, SamplePlanIndexVM.SAMPLE_PLAN);
             string serverDirPath = string.Join(@"/", folderLevel);
@@ -2238,7 +2238,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 File.SetAttributes(localPdfFile, attrpdf ^ FileAttributes.ReadOnly);
             }
 
-            treeItem.SamplePlan.ServerPath = serverDirPath + @"/" + serverFilename;
+            treeItem.SamplePlan.ServerPath = serverDirPath + @"/" + serverFileName;
             treeItem.LocalImageFile = localImageFile;
             treeItem.LocalPdfFile = localPdfFile;
             treeItem.SourceImageFileName = Path.GetFileName(sourceFile);
@@ -2678,10 +2678,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             foreach (var folder in folderList)
             {
                 // トップフォルダ配下を作成する
-                var foldarItems = folder.Split('/');
+                var folderItems = folder.Split('/');
                 SamplePlanTree strTreeItem = null;
                 int i = 0;
-                foreach (var dirName in foldarItems)
+                foreach (var dirName in folderItems)
                 {
                     if (dirName == string.Empty)
                     {
@@ -2838,11 +2838,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         private void CreateDragPreviewWindow(Visual visual)
         {
             // Any previous preview window is destroyed first, so only one exists at a time.
-            DestoryDragPreviewWindow();
+            DestroyDragPreviewWindow();
             _dragPreviewWindow = new DragPreviewWindow(visual);
         }
 
-        private void DestoryDragPreviewWindow()
+        private void DestroyDragPreviewWindow()
         {
             if (_dragPreviewWindow != null)
             {
@@ -2968,7 +2968,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             // the preview window.
             if (!e.KeyStates.HasFlag(DragDropKeyStates.LeftMouseButton) || e.EscapePressed || e.Action == DragAction.Cancel || e.Action == DragAction.Drop)
             {
-                DestoryDragPreviewWindow();
+                DestroyDragPreviewWindow();
                 _dragSource = null;
                 return;
             }
@@ -2998,15 +2998,15 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     double margin = 20;
                     double move = 5;
                     Point pos = e.GetPosition(scrollViewer);
-                    double currentPostion = scrollViewer.VerticalOffset;
-                    double moveToPosition = currentPostion;
+                    double currentPosition = scrollViewer.VerticalOffset;
+                    double moveToPosition = currentPosition;
                     if (pos.Y <= margin)
                     {
-                        moveToPosition = currentPostion - move;
+                        moveToPosition = currentPosition - move;
                     }
                     else if (pos.Y >= (scrollViewer.ActualHeight - margin))
                     {
-                        moveToPosition = currentPostion + move;
+                        moveToPosition = currentPosition + move;
                     }
 
                     scrollViewer.ScrollToVerticalOffset(moveToPosition);

@@ -40,7 +40,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
 		private bool _isEditableTopFolder;
 		private string _topFolderName = Lorvolin.LuminousPlanner.WebDAVUtil.Properties.Resources.DEFAULT_TOP_FOLDER_USER_TOROKU;
-		private bool _isNoDateUserProductItemList = true;
+		private bool _isNoDataUserProductItemList = true;
 		private Dictionary<string, Tuple<BitmapImage, string, bool>> _dispUserProductImage = new Dictionary<string, Tuple<BitmapImage, string, bool>>();
 		private Dictionary<string, Tuple<BitmapImage, string, bool>> _dispEditUserProductImage = new Dictionary<string, Tuple<BitmapImage, string, bool>>();
 		private Dictionary<string, Tuple<BitmapImage, string, bool>> _selectedUserProductListItem = new Dictionary<string, Tuple<BitmapImage, string, bool>>();
@@ -66,7 +66,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		}
 
 		//--------------------------------------------------
-		// パプリックプロパティ
+		// パブリックプロパティ
 		//--------------------------------------------------
 		#region プロパティ
 
@@ -124,10 +124,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		/// </summary>
 		public bool IsNoDataUserProductItemList
 		{
-			get { return _isNoDateUserProductItemList; }
+			get { return _isNoDataUserProductItemList; }
 			set
 			{
-				_isNoDateUserProductItemList = value;
+				_isNoDataUserProductItemList = value;
 				OnPropertyChanged(() => IsNoDataUserProductItemList);
 			}
 		}
@@ -709,7 +709,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		}
 		#endregion
 		//--------------------------------------------------
-		// その他のパプリックメソッド
+		// その他のパブリックメソッド
 		//--------------------------------------------------
 		#region 起動時処理
 		/// <summary>
@@ -724,7 +724,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 			}
 		}
 		#endregion
-		#region その他のパプリックメソッド
+		#region その他のパブリックメソッド
 
 		#region フォルダ作成ボタン押下処理
 		/// <summary>
@@ -2591,7 +2591,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		#endregion
 		#endregion
 
-		#region Drap&Drop関連
+		#region Drag&Drop関連
 		/// <summary>
 		/// ドラッグプレビューウインドウを新規作成
 		/// </summary>
@@ -2599,7 +2599,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		private void CreateDragPreviewWindow(Visual visual)
 		{
 			// 他のウインドウを破棄する
-			DestoryDragPreviewWindow();
+			DestroyDragPreviewWindow();
 
 			// 新しくウインドウを作る
 			_dragPreviewWindow = new DragPreviewWindow(visual);
@@ -2608,7 +2608,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		/// <summary>
 		/// ドラッグプレビューウインドウの破棄
 		/// </summary>
-		private void DestoryDragPreviewWindow()
+		private void DestroyDragPreviewWindow()
 		{
 			if (_dragPreviewWindow != null)
 			{
@@ -2742,7 +2742,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 			// ドラッグするデータがあれば、ドラッグ中のウインドウを表示
 			if (!e.KeyStates.HasFlag(DragDropKeyStates.LeftMouseButton) || e.EscapePressed || e.Action == DragAction.Cancel || e.Action == DragAction.Drop)
 			{
-				DestoryDragPreviewWindow();
+				DestroyDragPreviewWindow();
 				_dragSource = null;
 			}
 			else
