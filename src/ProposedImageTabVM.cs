@@ -2001,11 +2001,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if(! child.IsFolder)
                 {
                     // 直下にフォルダ以外の項目が存在した場合は適用する
-                    string folder = child.ProposedImage.EntryDepart;
+                    string division = child.ProposedImage.EntryDepart;
                     string ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
                     bool isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
 
-                    if(DpSettings.Instance.CheckEditableDivision(folder, ninsiki, isInternalUser))
+                    if(DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
                     {
                         // 編集可能な項目に限る
                         child.ProposedImage.OpenDate = openDate;
@@ -2036,11 +2036,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (!child.IsFolder)
                 {
                     // 直下にフォルダ以外の項目が存在した場合は適用する
-                    string folder = child.ProposedImage.EntryDepart;
+                    string division = child.ProposedImage.EntryDepart;
                     string ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
                     bool isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
 
-                    if (DpSettings.Instance.CheckEditableDivision(folder, ninsiki, isInternalUser))
+                    if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
                     {
                         // 編集可能な項目に限る
                         child.ProposedImage.ExpirationDate = expirationDate;
@@ -2069,11 +2069,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                 if (!child.IsFolder)
                 {
                     // 直下にフォルダ以外の項目が存在した場合は適用する
-                    string folder = child.ProposedImage.EntryDepart;
+                    string division = child.ProposedImage.EntryDepart;
                     string ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
                     bool isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
 
-                    if (DpSettings.Instance.CheckEditableDivision(folder, ninsiki, isInternalUser))
+                    if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
                     {
                         // 編集可能な項目に限る
                         child.ProposedImage.IsPublic = true;
@@ -2337,11 +2337,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             {
                 // A path like "/a/b/" splits into "", "a", "b", "". The empty parts are skipped,
                 // so lv counts only real levels.
-                string[] folders2 = folderPath.Split('/');
+                string[] folderNames = folderPath.Split('/');
 
                 ProposedTree targetItem = null;
                 int lv = 0;
-                foreach (string folder in folders2)
+                foreach (string folder in folderNames)
                 {
                     if (folder == String.Empty)
                     {
@@ -2349,24 +2349,24 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     }
 
                     // 登録リストからフォルダリストを作成する
-                    ProposedTree children = null;
+                    ProposedTree foundChild = null;
 
                     // Level 0 is looked up among the roots in result. Deeper levels are looked up
                     // among the children of the folder matched one level up.
                     if (lv == 0)
                     {
                         // ツリー構造の最上階層のセット
-                        foreach (ProposedTree pCho in result)
+                        foreach (ProposedTree child in result)
                         {
-                            if (pCho.Name == folder)
+                            if (child.Name == folder)
                             {
-                                children = pCho;
-                                targetItem = children;
+                                foundChild = child;
+                                targetItem = foundChild;
                             }
                         }
 
                         // ツリーに現在のプロパティが存在しなかった場合は追加する
-                        if (children == null)
+                        if (foundChild == null)
                         {
                             ProposedTree resultTree = new ProposedTree(folder, isSyanai);
                             result.Add(resultTree);
@@ -2375,17 +2375,17 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     }
                     else
                     {
-                        foreach (ProposedTree pCho in targetItem.Children)
+                        foreach (ProposedTree child in targetItem.Children)
                         {
-                            if (pCho.Name == folder)
+                            if (child.Name == folder)
                             {
-                                children = pCho;
-                                targetItem = children;
+                                foundChild = child;
+                                targetItem = foundChild;
                             }
                         }
 
                         // ツリーに現在のプロパティが存在しなかった場合は追加する
-                        if (children == null)
+                        if (foundChild == null)
                         {
                             ProposedTree resultTree = new ProposedTree(folder, isSyanai);
                             targetItem.AddChild(resultTree, true);
@@ -2683,7 +2683,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     // Within 20 px of the top or bottom edge, each drag-over event scrolls the
                     // tree by 5 px.
                     const double margin = 20;
-                    const double scrollMaigin = 5;
+                    const double scrollOffset = 5;
 
                     Point p = e.GetPosition(scrollViewer);
 
@@ -2692,11 +2692,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
                     if (p.Y <= margin)
                     {
-                        newOffset = offset - scrollMaigin;
+                        newOffset = offset - scrollOffset;
                     }
                     else if (p.Y >= scrollViewer.ActualHeight - margin)
                     {
-                        newOffset = offset + scrollMaigin;
+                        newOffset = offset + scrollOffset;
                     }
 
                     scrollViewer.ScrollToVerticalOffset(newOffset);

@@ -2305,10 +2305,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     continue;
                 }
 
-                string tbuHinsyuCode = child.SamplePlan.EntryDepart;
+                string division = child.SamplePlan.EntryDepart;
                 string ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
                 bool isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
-                if (DpSettings.Instance.CheckEditableDivision(tbuHinsyuCode, ninsiki, isInternalUser))
+                if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
                 {
                     child.SamplePlan.OpenDate = openDate;
                 }
@@ -2340,10 +2340,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     continue;
                 }
 
-                string tbuHinsyuCode = child.SamplePlan.EntryDepart;
+                string division = child.SamplePlan.EntryDepart;
                 string ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
                 bool isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
-                if (DpSettings.Instance.CheckEditableDivision(tbuHinsyuCode, ninsiki, isInternalUser))
+                if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
                 {
                     child.SamplePlan.ExpirationDate = expirationDate;
                 }
@@ -2376,10 +2376,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     continue;
                 }
 
-                string tbuHinsyuCode = child.SamplePlan.EntryDepart;
+                string division = child.SamplePlan.EntryDepart;
                 string ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
                 bool isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
-                if (DpSettings.Instance.CheckEditableDivision(tbuHinsyuCode, ninsiki, isInternalUser))
+                if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
                 {
                     child.SamplePlan.IsPublic = true;
                     child.SamplePlan.OutFolder = outFolder;
@@ -2679,7 +2679,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
             {
                 // トップフォルダ配下を作成する
                 var folderItems = folder.Split('/');
-                SamplePlanTree strTreeItem = null;
+                SamplePlanTree targetItem = null;
                 int i = 0;
                 foreach (var dirName in folderItems)
                 {
@@ -2698,7 +2698,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                             if (findTreeItem.Name == dirName)
                             {
                                 foundTreeItem = findTreeItem;
-                                strTreeItem = foundTreeItem;
+                                targetItem = foundTreeItem;
                             }
                         }
 
@@ -2706,17 +2706,17 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                         {
                             var newTreeItem = new SamplePlanTree(dirName, isSyanai);
                             sampleTree.Add(newTreeItem);
-                            strTreeItem = newTreeItem;
+                            targetItem = newTreeItem;
                         }
                     }
                     else
                     {
-                        foreach (var findTreeItem in strTreeItem.Children)
+                        foreach (var findTreeItem in targetItem.Children)
                         {
                             if (findTreeItem.Name == dirName)
                             {
                                 foundTreeItem = findTreeItem;
-                                strTreeItem = foundTreeItem;
+                                targetItem = foundTreeItem;
                             }
                         }
 
@@ -2725,8 +2725,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                             var newTreeItem = new SamplePlanTree(dirName, isSyanai);
                             // The sort flag is false because the whole tree is sorted once at the
                             // end.
-                            strTreeItem.AddChild(newTreeItem, true, false);
-                            strTreeItem = newTreeItem;
+                            targetItem.AddChild(newTreeItem, true, false);
+                            targetItem = newTreeItem;
                         }
                     }
 
@@ -2739,12 +2739,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
             // 特定箇所に画像ファイルをツリーに入れる
             int sindex = 0;
-            foreach (var friendArea in orderItemList)
+            foreach (var folderItem in orderItemList)
             {
                 for (; sindex < treeItemList.Count; sindex++)
                 {
                     SamplePlanVM sItem = treeItemList.ElementAt(sindex);
-                    if (friendArea.FullPath != sItem.FormatedFolder)
+                    if (folderItem.FullPath != sItem.FormatedFolder)
                     {
                         break;
                     }
@@ -2753,12 +2753,12 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     // plan. Any other row becomes a plan node.
                     if (string.IsNullOrEmpty(sItem.Id))
                     {
-                        friendArea.SamplePlan  = sItem;
+                        folderItem.SamplePlan  = sItem;
                     }
                     else
                     {
                         var imageTreeItem = new SamplePlanTree(sItem, isSyanai);
-                        friendArea.AddChild(imageTreeItem, false, false);
+                        folderItem.AddChild(imageTreeItem, false, false);
                     }
                 }
             }

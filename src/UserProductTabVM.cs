@@ -1129,8 +1129,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
 			if (element.DataContext is KeyValuePair<string, Tuple<BitmapImage, string, bool>>)
 			{
-				KeyValuePair<string, Tuple<BitmapImage, string, bool>> item2 = (KeyValuePair<string, Tuple<BitmapImage, string, bool>>)element.DataContext;
-				treeItem = SearchTreeItem(item2.Key);
+				KeyValuePair<string, Tuple<BitmapImage, string, bool>> imageInfo = (KeyValuePair<string, Tuple<BitmapImage, string, bool>>)element.DataContext;
+				treeItem = SearchTreeItem(imageInfo.Key);
 			}
 
 			return CheckEditableItem(treeItem, isCheckSubItem);
@@ -1529,10 +1529,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				}
 
 				string id = SelectedUserProductItem.Id;
-				// This field holds FileName, not the part number.
-				string hinban = SelectedUserProductItem.FileName;
+				string fileName = SelectedUserProductItem.FileName;
 				bool isImage = (photo != null);
-				var workResult = new Tuple<BitmapImage, string, bool>(photo, hinban, isImage);
+				var workResult = new Tuple<BitmapImage, string, bool>(photo, fileName, isImage);
 				if (!resultList.ContainsKey(id))
 				{
 					resultList.Add(id, workResult);
@@ -1584,9 +1583,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				treeParent.Children.Remove(treeItem);
 			}
 
-			UserProductEdit ue = new UserProductEdit();
-			ue.SetDeleteData(treeItem);
-			UserProductEditList.Add(ue);
+			UserProductEdit edit = new UserProductEdit();
+			edit.SetDeleteData(treeItem);
+			UserProductEditList.Add(edit);
 
 			MainUtilVM.Instance.IsEditing = true;
 			this.OnPropertyChanged(() => IsEditable);
@@ -1610,11 +1609,11 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				return;
 			}
 
-			UserProductEdit ue = new UserProductEdit();
+			UserProductEdit edit = new UserProductEdit();
 			// The move is recorded before reparenting, while dragItem still has its original
 			// parent.
-			ue.SetMoveData(dragItem, dropItem);
-			UserProductEditList.Add(ue);
+			edit.SetMoveData(dragItem, dropItem);
+			UserProductEditList.Add(edit);
 
 			// 現在の親フォルダから削除
 			dragItem.Parent.Children.Remove(dragItem);
@@ -2055,10 +2054,10 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 					// 操作対象品番がログインユーザが編集可能な部門の場合のみ送り状更新を行う
 					var division = item.UserProductItem.EntryDepart;
 					var ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
-					var isIsuser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
+					var isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
 					// Each item is changed only if the user may edit its department; other items
 					// are left as they are.
-					if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isIsuser))
+					if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
 					{
 						item.UserProductItem.OpenDate = openDate;
 					}
@@ -2092,8 +2091,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 					// 操作対象品番がログインユーザが編集可能な部門の場合のみ送り状更新を行う
 					var division = item.UserProductItem.EntryDepart;
 					var ninsiki = MainUtilVM.Instance.DpUserInfo.GetNinsiki();
-					var isIsuser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
-					if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isIsuser))
+					var isInternalUser = MainUtilVM.Instance.DpUserInfo.IsInternalUser();
+					if (DpSettings.Instance.CheckEditableDivision(division, ninsiki, isInternalUser))
 					{
 						item.UserProductItem.ExpirationDate = expirationDate;
 					}
@@ -2147,9 +2146,9 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 						if (!treeItem.IsNewItem && !treeItem.IsMoveItem)
 						{
 							// 変更情報の追加
-							UserProductEdit ue = new UserProductEdit();
-							ue.SetRenameData(oldTreeItem, treeItem);
-							UserProductEditList.Add(ue);
+							UserProductEdit edit = new UserProductEdit();
+							edit.SetRenameData(oldTreeItem, treeItem);
+							UserProductEditList.Add(edit);
 						}
 					}
 				}
@@ -2849,17 +2848,17 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 		{
 			FrameworkElement targetItem = null;
 
-			var item1 = VisualHelper.GetNearestContainer<TreeViewItem>(originalSource as UIElement);
-			if (item1 != null)
+			var folderItemControl = VisualHelper.GetNearestContainer<TreeViewItem>(originalSource as UIElement);
+			if (folderItemControl != null)
 			{
-				targetItem = item1;
+				targetItem = folderItemControl;
 			}
 
 			// When both containers are found, the list item takes precedence.
-			var item2 = VisualHelper.GetNearestContainer<ListBoxItem>(originalSource as UIElement);
-			if (item2 != null)
+			var imageItemControl = VisualHelper.GetNearestContainer<ListBoxItem>(originalSource as UIElement);
+			if (imageItemControl != null)
 			{
-				targetItem = item2;
+				targetItem = imageItemControl;
 			}
 
 			return targetItem;
