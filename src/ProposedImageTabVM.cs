@@ -161,8 +161,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
         }
 
         /// <summary> 提案素材 下部詳細情報で選択されているアイテム </summary>
-        private Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers.ProposedImageVM _selectedProposedImage;
-        public Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels.ViewModelWrappers.ProposedImageVM SelectedProposedImage
+        private ProposedImageVM _selectedProposedImage;
+        public ProposedImageVM SelectedProposedImage
         {
             get { return _selectedProposedImage; }
             set
@@ -890,7 +890,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
             OpenFileDialog ofd = new OpenFileDialog();
 
-            ofd.InitialDirectory = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+            ofd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
             ofd.Filter = LuminousPlanner.Properties.Resources.IMAGE_FILE_FILTER;
             ofd.FilterIndex = 1;
@@ -1614,7 +1614,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 
             SaveFileDialog sfd = new SaveFileDialog();
 
-            sfd.InitialDirectory = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+            sfd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
             sfd.FileName = fileName;
             sfd.Filter = LuminousPlanner.Properties.Resources.IMAGE_FILE_FILTER;

@@ -2691,9 +2691,8 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     SamplePlanTree foundTreeItem = null;
                     if (i == 0)
                     {
-                        var findTreeItems = sampleTree;
                         // If two roots share a name, the last match is used.
-                        foreach (var findTreeItem in findTreeItems)
+                        foreach (var findTreeItem in sampleTree)
                         {
                             if (findTreeItem.Name == dirName)
                             {
@@ -2933,7 +2932,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     var treeItem = ((FrameworkElement)_dragSource).GetNearestContainerFromParent<TreeViewItem>();
                     if (treeItem != null)
                     {
-                        var actualControl = (FrameworkElement)treeItem.GetNearestContainerFromChildren<ContentPresenter>(0).First();
+                        var actualControl = treeItem.GetNearestContainerFromChildren<ContentPresenter>(0).First();
                         CreateDragPreviewWindow(actualControl);
                         dragObject = treeItem.DataContext;
                     }
@@ -2942,7 +2941,7 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
                     var listItem = ((FrameworkElement)_dragSource).GetNearestContainerFromParent<ListBoxItem>();
                     if (listItem != null)
                     {
-                        var actualControl = (FrameworkElement)listItem.GetNearestContainerFromChildren<ContentPresenter>(0).First();
+                        var actualControl = listItem.GetNearestContainerFromChildren<ContentPresenter>(0).First();
                         CreateDragPreviewWindow(actualControl);
                         var dragContent = (KeyValuePair<string, Tuple<BitmapImage, string, bool>>)listItem.DataContext;
                         dragObject = SearchTreeItem(dragContent.Key);
