@@ -2568,23 +2568,6 @@ namespace Lorvolin.LuminousPlanner.WebDAVUtil.ViewModels
 				}
 			}
 
-			if (result == false)
-			{
-				// On failure the Add and Update edits are dropped while Delete, Move and Rename
-				// edits stay. The next save rebuilds the dropped ones from the IsEdited flags.
-				var del = UserProductEditList.Where(o => o.Type == UserProductEdit.EditType.Add).ToList();
-				foreach (var delTree in del)
-				{
-					UserProductEditList.Remove(delTree);
-				}
-
-				del = UserProductEditList.Where(o => o.Type == UserProductEdit.EditType.Update && o.NewFullPath == null).ToList();
-				foreach (var delTree in del)
-				{
-					UserProductEditList.Remove(delTree);
-				}
-			}
-
 			return result;
 		}
 		#endregion
